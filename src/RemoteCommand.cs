@@ -82,9 +82,7 @@ namespace HomePatrol_1x_RemoteControl
             if (bOn) sOn = "ON"; else sOn = "OFF";
             string[] Tokens = new string[2] { index, sOn };
             TransferPacket("HFAV", Tokens);
-            // The reply's result code is not checked here, so a valid checksum alone counts as
-            // success.
-            return ReceivePacket(false);
+            return ReceivePacket(true);
         }
 
         // system/department/channel hold
