@@ -43,9 +43,9 @@ namespace HomePatrol_1x_RemoteControl
             return sum;
         }
 
-        private static string Reply(string Command, bool bOk, params string[] Values)
+        private static string Reply(string Command, string Code, params string[] Values)
         {
-            string Packet = "RMT\t" + Command + "\t" + (bOk ? "OK" : "NG") + "\t";
+            string Packet = "RMT\t" + Command + "\t" + Code + "\t";
             foreach (string Value in Values) Packet += Value + "\t";
             return Packet + Sum(Packet);
         }
@@ -63,8 +63,7 @@ namespace HomePatrol_1x_RemoteControl
             uint checksum;
             if (Last < 0 || !uint.TryParse(Packet.Substring(Last + 1), out checksum) || checksum != Sum(Packet.Substring(0, Last + 1)))
             {
-                string Err = "RMT\t" + Command + "\tERR\t";
-                return Err + Sum(Err);
+                return Reply(Command, "ERR");
             }
             string[] Args = Tokens[2..^1];
             int Level = "SDC".IndexOf(Command.Length == 5 ? Command[0] : '?');
@@ -73,31 +72,31 @@ namespace HomePatrol_1x_RemoteControl
             switch (Command)
             {
                 case "STATUS":
-                    return Reply(Command, true, Levels[0][Current[0]], Levels[1][Current[1]], Levels[2][Current[2]],
+                    return Reply(Command, "OK", Levels[0][Current[0]], Levels[1][Current[1]], Levels[2][Current[2]],
                         OnOff(Hold[0]), OnOff(Hold[1]), OnOff(Hold[2]));
                 case "MODEL":
-                    return Reply(Command, true, "STAND-IN-1");
+                    return Reply(Command, "OK", "STAND-IN-1");
                 case "VERSION":
-                    return Reply(Command, true, "0.1.0");
+                    return Reply(Command, "OK", "0.1.0");
                 case "PRG":
                 case "EPG":
                     bool bOk = ProgramMode == (Command == "EPG");
                     if (bOk) ProgramMode = !ProgramMode;
-                    return Reply(Command, bOk);
+                    return Reply(Command, bOk ? "OK" : "NG");
                 case "HFAV" when int.TryParse(Args.Length > 0 ? Args[0] : "", out n) && n >= 1 && n <= Favorites.Length:
-                    if (Args.Length == 1) return Reply(Command, true, Favorites[n - 1], OnOff(FavoritesOn[n - 1]));
+                    if (Args.Length == 1) return Reply(Command, "OK", Favorites[n - 1], OnOff(FavoritesOn[n - 1]));
                     if (Args.Length != 2 || (Args[1] != "ON" && Args[1] != "OFF")) break;
                     FavoritesOn[n - 1] = Args[1] == "ON";
-                    return Reply(Command, true);
+                    return Reply(Command, "OK");
                 case not null when Level >= 0 && !ProgramMode && Action == "HOLD" && Args.Length == 1 && (Args[0] == "ON" || Args[0] == "OFF"):
                     Hold[Level] = Args[0] == "ON";
-                    return Reply(Command, true);
+                    return Reply(Command, "OK");
                 case not null when Level >= 0 && !ProgramMode && (Action == "NEXT" || Action == "PREV"):
                     int Count = Levels[Level].Length;
                     Current[Level] = (Current[Level] + (Action == "NEXT" ? 1 : Count - 1)) % Count;
-                    return Reply(Command, true, Levels[Level][Current[Level]]);
+                    return Reply(Command, "OK", Levels[Level][Current[Level]]);
             }
-            return Reply(Command, false);
+            return Reply(Command, "NG");
         }
     }
 }
