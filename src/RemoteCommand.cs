@@ -185,7 +185,7 @@ namespace HomePatrol_1x_RemoteControl
             uint sum = 0;
             for (int i = 0; i < sb.Length; i++)
             {
-                sum += (ushort)sb[i];
+                sum += sb[i];
                 // The mask keeps the running sum in 0..65535, so a long packet wraps around
                 // instead of growing past 16 bits.
                 sum &= 0xffff;
@@ -242,7 +242,7 @@ namespace HomePatrol_1x_RemoteControl
                 uint checksum;
                 // A last field that does not parse as an unsigned number also leaves retval false,
                 // which is reported as a checksum error.
-                if (uint.TryParse(Tokens[Tokens.Length - 1].ToString(), out checksum))
+                if (uint.TryParse(Tokens[Tokens.Length - 1], out checksum))
                 {
                     retval = (sum == checksum);
                 }
