@@ -39,8 +39,8 @@ namespace HomePatrol_1x_RemoteControl
             // keep their usual timeouts.
             int ReadTimeout = ComPort.ReadTimeout;
             int WriteTimeout = ComPort.WriteTimeout;
-            ComPort.ReadTimeout = -1;
-            ComPort.WriteTimeout = -1;
+            ComPort.ReadTimeout = System.IO.Ports.SerialPort.InfiniteTimeout;
+            ComPort.WriteTimeout = System.IO.Ports.SerialPort.InfiniteTimeout;
             TransferPacket("EPG", null);
             bool retval = ReceivePacket(true);
             ComPort.ReadTimeout = ReadTimeout;
